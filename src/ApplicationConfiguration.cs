@@ -1,5 +1,3 @@
-using System.Runtime.Versioning;
-
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
