@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using HelloShieldPortal;
@@ -73,6 +74,24 @@ public class AlertTests
         using var app = new App();
         State.Token = Token;
         app.Click("Check for alerts now");
-        Assert.StartsWith("Cannot reach the portal: ", App.Balloon().Text);
+        var balloon = App.Balloon();
+        Assert.StartsWith("Cannot reach the portal: ", balloon.Text);
+        balloon.Close();
+
+        // A portal that answers 503, and a second check while the first is still in flight.
+        var listener = new HttpListener { Prefixes = { App.Portal } };
+        listener.Start();
+        try
+        {
+            var held = listener.GetContextAsync();
+            app.Click("Check for alerts now");
+            App.Until(() => held.IsCompleted);
+            app.Click("Check for alerts now");
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.GetType().Name == "BalloonWindow");
+            held.Result.Response.StatusCode = 503;
+            held.Result.Response.Close();
+            Assert.Contains("503", App.Balloon().Text);
+        }
+        finally { listener.Close(); }
     }
 }
